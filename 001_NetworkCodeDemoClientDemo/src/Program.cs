@@ -11,7 +11,7 @@ namespace NetworkCodeDemo.ClientDemo
       static ManualResetEvent AddressesReceivedEvent = new ManualResetEvent(false);
       static List<IPAddress> ServerAddresses = new List<IPAddress>();
 
-      static NetworkingLibrary.Client MSClient = new NetworkingLibrary.Client(NetworkingLibrary.ClientModes.ManagerServerClient, MSClient_MessageReceived);
+      static NetworkingLibrary.Client MSClient = new NetworkingLibrary.Client(NetworkingLibrary.ClientModes.ManagerClient, MSClient_MessageReceived);
 
       static NetworkingLibrary.GameServer TheGS = null;
 
@@ -43,7 +43,7 @@ namespace NetworkCodeDemo.ClientDemo
 
             Console.WriteLine("Requesting server addresses...");
 
-            if (MSClient.MSSend(null, NetworkingLibrary.ManagerServerMessageType.GetServerAddresses, false))
+            if (MSClient.MSSend(null, NetworkingLibrary.ManagerServerMessageType.GetServers, false))
             {
                AddressesReceivedEvent.WaitOne(1000);
 
@@ -54,7 +54,7 @@ namespace NetworkCodeDemo.ClientDemo
                      Console.WriteLine("");
                      Console.WriteLine("Connecting to game server...");
 
-                     NetworkingLibrary.Client TheGSClient = new NetworkingLibrary.Client(NetworkingLibrary.ClientModes.GameServerClient, GSClient_MessageReceived);
+                     NetworkingLibrary.Client TheGSClient = new NetworkingLibrary.Client(NetworkingLibrary.ClientModes.GameClient, GSClient_MessageReceived);
                      TheGSClient.OnDisconnected += new NetworkingLibrary.Client.DisconnectDelegate(GSClient_OnDisconnected);
                      TheGSClient.OnErrorMessage += new NetworkingLibrary.ErrorMessageDelegate(GSClient_OnErrorMessage);
 
@@ -127,7 +127,7 @@ namespace NetworkCodeDemo.ClientDemo
                         {
                            Console.WriteLine("Connecting to game server...");
 
-                           NetworkingLibrary.Client TheGSClient = new NetworkingLibrary.Client(NetworkingLibrary.ClientModes.GameServerClient, GSClient_MessageReceived);
+                           NetworkingLibrary.Client TheGSClient = new NetworkingLibrary.Client(NetworkingLibrary.ClientModes.GameClient, GSClient_MessageReceived);
                            TheGSClient.OnDisconnected += new NetworkingLibrary.Client.DisconnectDelegate(GSClient_OnDisconnected);
                            TheGSClient.OnErrorMessage += new NetworkingLibrary.ErrorMessageDelegate(GSClient_OnErrorMessage);
 
@@ -294,19 +294,19 @@ namespace NetworkCodeDemo.ClientDemo
                      {
                         break;
                      }
-                  case NetworkingLibrary.ManagerServerMessageType.ServerMaxConnections:
+                  case NetworkingLibrary.ManagerServerMessageType.RemoveServer:
                      {
                         break;
                      }
-                  case NetworkingLibrary.ManagerServerMessageType.GetServerAddresses:
+                  case NetworkingLibrary.ManagerServerMessageType.GetServers:
                      {
                         break;
                      }
-                  case NetworkingLibrary.ManagerServerMessageType.UpdateServer:
+                  case NetworkingLibrary.ManagerServerMessageType.Other:
                      {
                         break;
                      }
-                  case NetworkingLibrary.ManagerServerMessageType.ServerAddresses:
+                  case NetworkingLibrary.ManagerServerMessageType.ServersResponse:
                      {
                         ServerAddresses = (List<IPAddress>)NetworkingLibrary.GlobalMethods.FromBytes(IncomingServerMessage.TheBytes);
                         AddressesReceivedEvent.Set();
@@ -400,7 +400,7 @@ namespace NetworkCodeDemo.ClientDemo
             Console.WriteLine("Max connections reached. Max connections is : " + MaxConnections.ToString());
             Console.WriteLine("");
 
-            MSClient.MSSend(null, NetworkingLibrary.ManagerServerMessageType.ServerMaxConnections, false);
+            MSClient.MSSend(null, NetworkingLibrary.ManagerServerMessageType.RemoveServer, false);
          }
          catch (Exception error)
          {

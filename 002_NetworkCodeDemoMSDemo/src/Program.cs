@@ -176,7 +176,7 @@ namespace NetworkCodeDemo.MSDemo
 
                 switch (e.TheMessageObject.TheMessageType)
                 {
-                    case ManagerServerMessageType.Add:
+                    case ManagerServerMessageType.AddServer:
                         {
                             Console.WriteLine("                  : Server added.");
                             Console.WriteLine("Server count : " + TheMS.AllServers.Count.ToString());
@@ -184,21 +184,21 @@ namespace NetworkCodeDemo.MSDemo
                         }
                     // Only the payload length is printed. The bytes themselves are never shown or
                     // inspected here.
-                    case ManagerServerMessageType.Addall:
+                    case ManagerServerMessageType.ServersResponse:
                         {
                             Console.WriteLine("                  - Bytes received : " +
                                   e.TheMessageObject.TheBytes.Length.ToString());
                             break;
                         }
-                    case ManagerServerMessageType.Remove:
+                    case ManagerServerMessageType.RemoveServer:
                         {
                             Console.WriteLine("                  : Server removed.");
                             Console.WriteLine("Server count : " + TheMS.AllServers.Count.ToString());
                             break;
                         }
-                    // Update and Close print nothing beyond the common header lines.
-                    case ManagerServerMessageType.Update:
-                    case ManagerServerMessageType.Close:
+                    // GetServers and Other print nothing beyond the common header lines.
+                    case ManagerServerMessageType.GetServers:
+                    case ManagerServerMessageType.Other:
                         {
                             break;
                         }
