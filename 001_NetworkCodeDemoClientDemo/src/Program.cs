@@ -23,6 +23,11 @@ namespace NetworkCodeDemo.ClientDemo
 
       static void Main(string[] args)
       {
+         if (args.Length > 0)
+         {
+            MSAddress = IPAddress.Parse(args[0]);
+         }
+
          Console.WriteLine("Press the escape key to exit.");
          Console.WriteLine("");
          Console.WriteLine("-----------------------------");

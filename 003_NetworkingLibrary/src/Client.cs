@@ -88,7 +88,8 @@ namespace NetworkingLibrary
                 Terminating = false;
                 TheSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 TheSocket.Connect(TheAddress, Port);
-                OnConnectionAccepted();
+                if (OnConnectionAccepted != null)
+                    OnConnectionAccepted();
                 TheSocket.Blocking = false;
                 TheSocket.NoDelay = true;
                 byte[] Buffer = new byte[BufferSize];

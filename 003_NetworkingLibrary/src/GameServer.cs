@@ -180,7 +180,10 @@ namespace NetworkingLibrary
                                         }
                                         catch { }
                                     }
-                                    OnConnectionAccepted();
+                                    if (OnConnectionAccepted != null)
+                                    {
+                                        OnConnectionAccepted();
+                                    }
                                 }
                                 TheListener.BeginAcceptSocket(AcceptSocketCallback, null);
                             }

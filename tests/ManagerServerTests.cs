@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Xunit;
+
+namespace NetworkingLibrary.Tests
+{
+    public class ManagerServerTests
+    {
+        const int Port = 56788;
+        const int Timeout = 5000;
+        static readonly IPAddress HostAddress = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First();
+
+        BlockingCollection<ManagerServerMessageType> ServerGot = new BlockingCollection<ManagerServerMessageType>();
+        BlockingCollection<byte[]> ClientGot = new BlockingCollection<byte[]>();
+
+        void Expect(ManagerServerMessageType TheType)
+        {
+            ManagerServerMessageType Got;
+            Assert.True(ServerGot.TryTake(out Got, Timeout));
+            Assert.Equal(TheType, Got);
+        }
+
+        List<IPAddress> GetServers(Client TheClient)
+        {
+            byte[] Bytes;
+            Assert.True(TheClient.MSSend(null, ManagerServerMessageType.GetServers, false));
+            Assert.True(ClientGot.TryTake(out Bytes, Timeout));
+            ManagerServerMessageObject Response = (ManagerServerMessageObject)GlobalMethods.FromBytes(Bytes);
+            Assert.Equal(ManagerServerMessageType.ServersResponse, Response.TheMessageType);
+            return (List<IPAddress>)GlobalMethods.FromBytes(Response.TheBytes);
+        }
+
+        Client Connect()
+        {
+            Client TheClient = new Client(ClientModes.ManagerClient, e => ClientGot.Add(e.TheBytes));
+            TheClient.OnDisconnected += () => { };
+            Assert.True(TheClient.Connect(Port, HostAddress));
+            return TheClient;
+        }
+
+        [Fact]
+        public void ManagerServerKeepsTheListOfGameServers()
+        {
+            ManualResetEvent MaxReached = new ManualResetEvent(false);
+            ManagerServer TheMS = new ManagerServer(() => MaxReached.Set(), e => ServerGot.Add(e.TheMessageObject.TheMessageType));
+            Assert.True(TheMS.Start(Port, 100));
+            try
+            {
+                Client GameHost = Connect();
+                Assert.True(GameHost.MSSend(null, ManagerServerMessageType.AddServer, false));
+                Expect(ManagerServerMessageType.AddServer);
+                Assert.Single(TheMS.AllServers);
+
+                Assert.Equal(new List<IPAddress> { HostAddress }, GetServers(GameHost));
+                Expect(ManagerServerMessageType.GetServers);
+
+                Assert.True(GameHost.MSSend(null, ManagerServerMessageType.RemoveServer, false));
+                Expect(ManagerServerMessageType.RemoveServer);
+                Assert.Empty(TheMS.AllServers);
+
+                Assert.True(GameHost.Disconnect());
+                Expect(ManagerServerMessageType.Other);
+                Assert.Empty(TheMS.AllClients);
+
+                TheMS.MaxConnections = 1;
+                Connect();
+                Connect();
+                Assert.True(MaxReached.WaitOne(Timeout));
+            }
+            finally
+            {
+                TheMS.Stop();
+            }
+        }
+    }
+}
