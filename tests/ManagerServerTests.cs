@@ -62,12 +62,18 @@ namespace NetworkingLibrary.Tests
                 Expect(ManagerServerMessageType.RemoveServer);
                 Assert.Empty(TheMS.AllServers);
 
+                Assert.True(GameHost.MSSend(null, ManagerServerMessageType.AddServer, false));
+                Expect(ManagerServerMessageType.AddServer);
                 Assert.True(GameHost.Disconnect());
                 Expect(ManagerServerMessageType.Other);
                 Assert.Empty(TheMS.AllClients);
+                Assert.Empty(TheMS.AllServers);
+
+                Client Player = Connect();
+                Assert.Empty(GetServers(Player));
+                Expect(ManagerServerMessageType.GetServers);
 
                 TheMS.MaxConnections = 1;
-                Connect();
                 Connect();
                 Assert.True(MaxReached.WaitOne(Timeout));
             }

@@ -423,7 +423,7 @@ namespace NetworkCodeDemo.ClientDemo
          {
             Console.WriteLine("");
             Console.WriteLine("Message recieved. - From : " + e.TheClient.RemoteAddress.ToString());
-            Console.WriteLine("Message : " + NetworkingLibrary.GlobalMethods.FromBytes(e.TheBytes).ToString());
+            Console.WriteLine("Message : " + NetworkingLibrary.GlobalMethods.FromBytes(e.TheBytes));
             Console.WriteLine("");
          }
          catch (Exception error)

@@ -337,6 +337,7 @@ namespace NetworkingLibrary
             try
             {
                 Clients.Remove(e.TheClient.ID);
+                Servers.Remove(e.TheClient.ID);
 
                 try
                 {
