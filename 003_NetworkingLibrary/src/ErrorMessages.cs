@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 
@@ -75,13 +77,31 @@ namespace NetworkingLibrary
         {
             try
             {
-                //Deserialize the Buffer.
+                //Deserialize the Buffer, reading only the types that are sent as messages.
                 BinaryFormatter TheFormatter = new BinaryFormatter();
+                TheFormatter.Binder = new MessageBinder();
                 MemoryStream MStrm = new MemoryStream(Buffer);
                 return TheFormatter.Deserialize(MStrm);
             }
             catch { }
             return null;
+        }
+
+        //Bytes from the network may name any type, so FromBytes binds only these.
+        //Strings and byte arrays are read without a binder.
+        sealed class MessageBinder : SerializationBinder
+        {
+            static readonly Type[] Allowed = { typeof(ManagerServerMessageObject), typeof(ManagerServerMessageType), typeof(GameServerMessageObject), typeof(List<IPAddress>), typeof(IPAddress), typeof(IPAddress[]), typeof(AddressFamily) };
+
+            public override Type BindToType(String AssemblyName, String TypeName)
+            {
+                Type TheType = Allowed.FirstOrDefault(t => t.FullName == TypeName);
+                if (TheType == null)
+                {
+                    throw new SerializationException("Type not allowed in a message: " + TypeName);
+                }
+                return TheType;
+            }
         }
         
         internal static Byte[] FormMessage(Byte[] OrigBytes)
