@@ -21,7 +21,6 @@ namespace NetworkingLibrary.Tests
         {
             ManualResetEvent ErrorRaised = new ManualResetEvent(false);
             Client TheClient = new Client(ClientModes.ManagerClient, e => { });
-            TheClient.OnDisconnected += () => { };
             TheClient.OnErrorMessage += e => ErrorRaised.Set();
 
             Assert.False(TheClient.Connect(56787, Dns.GetHostEntry(Dns.GetHostName()).AddressList.First()));

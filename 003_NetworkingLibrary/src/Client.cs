@@ -72,7 +72,7 @@ namespace NetworkingLibrary
 
         void Client_OnErrorMessage(ErrorMessageEventArgs e)
         {
-            if (!TheSocket.Connected)
+            if (!TheSocket.Connected && OnDisconnected != null)
             {
                 OnDisconnected();
             }
@@ -124,14 +124,16 @@ namespace NetworkingLibrary
                     Terminating = true;
                     System.Threading.Thread.Sleep(100);
                     TheSocket.Close(5);
-                    OnDisconnected();
+                    if (OnDisconnected != null)
+                        OnDisconnected();
                     return !TheSocket.Connected;
                 }
                 else
                 {
                     Terminating = true;
                     System.Threading.Thread.Sleep(100);
-                    OnDisconnected();
+                    if (OnDisconnected != null)
+                        OnDisconnected();
                     return true;
                 }
             }
