@@ -52,9 +52,19 @@ namespace NetworkingLibrary.Tests
                 Assert.Empty(SecondGot);
                 Assert.Empty(HostGot);
 
+                //A player that comes while the server is full is turned away, and the server goes on accepting.
+                MaxReached.Reset();
+                Connect(new BlockingCollection<object>());
+                Assert.True(MaxReached.WaitOne(Timeout));
                 Assert.True(Second.Disconnect());
                 Assert.True(ClientLeft.WaitOne(Timeout));
                 Assert.Single(TheGS.AllClients);
+                //The host gets the leaving message too.
+                Assert.True(HostGot.TryTake(out Got, Timeout));
+                Client Third = Connect(SecondGot);
+                Assert.True(Third.GSSend(GlobalMethods.ToBytes("again"), false, false));
+                Assert.True(FirstGot.TryTake(out Got, Timeout));
+                Assert.Equal("again", Got);
             }
             finally
             {

@@ -76,6 +76,12 @@ namespace NetworkingLibrary.Tests
                 TheMS.MaxConnections = 1;
                 Connect();
                 Assert.True(MaxReached.WaitOne(Timeout));
+
+                //Once a place is free the server accepts again.
+                Assert.True(Player.Disconnect());
+                Expect(ManagerServerMessageType.Other);
+                Assert.Empty(GetServers(Connect()));
+                Expect(ManagerServerMessageType.GetServers);
             }
             finally
             {

@@ -159,35 +159,49 @@ namespace NetworkingLibrary
                             Socket ASocket = TheListener.EndAcceptSocket(Result);
                             if (ASocket != null)
                             {
-                                ASocket.Blocking = false;
-                                ASocket.DontFragment = false;
-                                ASocket.LingerState = new LingerOption(true, 5);
-                                ASocket.NoDelay = true;
-                                ASocket.ReceiveBufferSize = BufferSize;
-                                ASocket.SendBufferSize = BufferSize;
-                                if (ASocket.Connected)
+                                try
                                 {
-                                    GameServerClient TheClient = new GameServerClient(ASocket,((IPEndPoint)ASocket.RemoteEndPoint).Address,Guid.NewGuid());
-                                    TheClient.OnMessageReceived += new MessageReceivedDelegate(TheClient_OnMessageReceived);
-                                    TheClient.OnDisconnected += new GameServerClient.DisconnectedDelegate(TheClient_OnDisconnected);
-                                    Clients.Add(TheClient.ID, TheClient);
-                                    if (!TheClient.Start())
+                                    ASocket.Blocking = false;
+                                    ASocket.DontFragment = false;
+                                    ASocket.LingerState = new LingerOption(true, 5);
+                                    ASocket.NoDelay = true;
+                                    ASocket.ReceiveBufferSize = BufferSize;
+                                    ASocket.SendBufferSize = BufferSize;
+                                    if (ASocket.Connected)
                                     {
-                                        ASocket.Close();
-                                        try
+                                        GameServerClient TheClient = new GameServerClient(ASocket,((IPEndPoint)ASocket.RemoteEndPoint).Address,Guid.NewGuid());
+                                        TheClient.OnMessageReceived += new MessageReceivedDelegate(TheClient_OnMessageReceived);
+                                        TheClient.OnDisconnected += new GameServerClient.DisconnectedDelegate(TheClient_OnDisconnected);
+                                        Clients.Add(TheClient.ID, TheClient);
+                                        if (!TheClient.Start())
                                         {
-                                            Clients.Remove(TheClient.ID);
+                                            ASocket.Close();
+                                            try
+                                            {
+                                                Clients.Remove(TheClient.ID);
+                                            }
+                                            catch { }
                                         }
-                                        catch { }
+                                        if (OnConnectionAccepted != null)
+                                        {
+                                            OnConnectionAccepted();
+                                        }
                                     }
-                                    if (OnConnectionAccepted != null)
-                                    {
-                                        OnConnectionAccepted();
-                                    }
+                                }
+                                catch (Exception e)
+                                {
+                                    ASocket.Close();
+                                    OnError(new ErrorMessageEventArgs(e.Message));
                                 }
                                 TheListener.BeginAcceptSocket(AcceptSocketCallback, null);
                             }
                         }
+                    }
+                    else
+                    {
+                        //Full: refuse this connection and wait for the next one.
+                        TheListener.EndAcceptSocket(Result).Close();
+                        TheListener.BeginAcceptSocket(AcceptSocketCallback, null);
                     }
                     if (Clients.Count >= MaxConnections)
                     {

@@ -281,33 +281,41 @@ namespace NetworkingLibrary
                                 Socket TheSocket = TheListener.EndAcceptSocket(Result);
                                 if (TheSocket != null)
                                 {
-                                    TheSocket.Blocking = false;
-                                    TheSocket.DontFragment = false;
-                                    TheSocket.LingerState = new LingerOption(true, 5);
-                                    TheSocket.NoDelay = true;
-                                    TheSocket.ReceiveBufferSize = BufferSize;
-                                    TheSocket.SendBufferSize = BufferSize;
-
-                                    if (TheSocket.Connected)
+                                    try
                                     {
-                                        ManagerServerClient TheClient = new ManagerServerClient(TheSocket, ((IPEndPoint)TheSocket.RemoteEndPoint).Address, Guid.NewGuid());
-                                        TheClient.OnMessageReceived += new MessageReceivedDelegate(TheClient_OnMessageReceived);
-                                        TheClient.OnDisconnected += new ManagerServerClient.DisconnectedDelegate(TheClient_OnDisconnected);
-                                        Clients.Add(TheClient.ID, TheClient);
-                                        if (!TheClient.Start())
+                                        TheSocket.Blocking = false;
+                                        TheSocket.DontFragment = false;
+                                        TheSocket.LingerState = new LingerOption(true, 5);
+                                        TheSocket.NoDelay = true;
+                                        TheSocket.ReceiveBufferSize = BufferSize;
+                                        TheSocket.SendBufferSize = BufferSize;
+
+                                        if (TheSocket.Connected)
                                         {
-                                            TheSocket.Close();
-                                            try
+                                            ManagerServerClient TheClient = new ManagerServerClient(TheSocket, ((IPEndPoint)TheSocket.RemoteEndPoint).Address, Guid.NewGuid());
+                                            TheClient.OnMessageReceived += new MessageReceivedDelegate(TheClient_OnMessageReceived);
+                                            TheClient.OnDisconnected += new ManagerServerClient.DisconnectedDelegate(TheClient_OnDisconnected);
+                                            Clients.Add(TheClient.ID, TheClient);
+                                            if (!TheClient.Start())
                                             {
-                                                Clients.Remove(TheClient.ID);
+                                                TheSocket.Close();
+                                                try
+                                                {
+                                                    Clients.Remove(TheClient.ID);
+                                                }
+                                                catch { }
                                             }
-                                            catch { }
+                                            else
+                                            {
+                                                if (OnConnectionAccepted != null)
+                                                    OnConnectionAccepted();
+                                            }
                                         }
-                                        else
-                                        {
-                                            if (OnConnectionAccepted != null)
-                                                OnConnectionAccepted();
-                                        }
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        TheSocket.Close();
+                                        OnError(new ErrorMessageEventArgs(ex.Message));
                                     }
 
                                     TheListener.BeginAcceptSocket(AcceptSocketCallback, null);
@@ -317,6 +325,10 @@ namespace NetworkingLibrary
                     }
                     else
                     {
+                        //Full: refuse this connection and wait for the next one.
+                        TheListener.EndAcceptSocket(Result).Close();
+                        TheListener.BeginAcceptSocket(AcceptSocketCallback, null);
+
                         if (OnMaxConnections != null)
                             OnMaxConnections();
                     }
