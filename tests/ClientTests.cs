@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -25,6 +27,37 @@ namespace NetworkingLibrary.Tests
 
             Assert.False(TheClient.Connect(56787, Dns.GetHostEntry(Dns.GetHostName()).AddressList.First()));
             Assert.True(ErrorRaised.WaitOne(0));
+        }
+
+        [Fact]
+        public void GameMessagesSplitAcrossReadsArriveWhole()
+        {
+            BlockingCollection<object> Got = new BlockingCollection<object>();
+            TcpListener TheListener = new TcpListener(IPAddress.Any, 56786);
+            TheListener.Start();
+            try
+            {
+                Client TheClient = new Client(ClientModes.GameClient, e => Got.Add(GlobalMethods.FromBytes(e.TheBytes)));
+                Assert.True(TheClient.Connect(56786, Dns.GetHostEntry(Dns.GetHostName()).AddressList.First()));
+                using (Socket TheServer = TheListener.AcceptSocket())
+                {
+                    byte[] Second = GameServerTests.Frame("second", false);
+                    TheServer.Send(GameServerTests.Frame("first", false).Concat(Second.Take(40)).ToArray());
+                    Thread.Sleep(200);
+                    TheServer.Send(Second.Skip(40).ToArray());
+
+                    object Message;
+                    Assert.True(Got.TryTake(out Message, 5000));
+                    Assert.Equal("first", Message);
+                    Assert.True(Got.TryTake(out Message, 5000));
+                    Assert.Equal("second", Message);
+                }
+                TheClient.Disconnect();
+            }
+            finally
+            {
+                TheListener.Stop();
+            }
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -11,12 +12,18 @@ namespace NetworkingLibrary.Tests
     {
         const int Port = 56789;
         const int Timeout = 5000;
+        static readonly IPAddress HostAddress = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First();
+
+        internal static byte[] Frame(string Text, bool ServerOnly)
+        {
+            return GlobalMethods.FormMessage(GlobalMethods.ToBytes(new GameServerMessageObject(GlobalMethods.ToBytes(Text), ServerOnly, false)));
+        }
 
         static Client Connect(BlockingCollection<object> Received)
         {
             Client TheClient = new Client(ClientModes.GameClient, e => Received.Add(GlobalMethods.FromBytes(e.TheBytes)));
             TheClient.OnDisconnected += () => { };
-            Assert.True(TheClient.Connect(Port, Dns.GetHostEntry(Dns.GetHostName()).AddressList.First()));
+            Assert.True(TheClient.Connect(Port, HostAddress));
             return TheClient;
         }
 
@@ -61,10 +68,23 @@ namespace NetworkingLibrary.Tests
                 Assert.Single(TheGS.AllClients);
                 //The host gets the leaving message too.
                 Assert.True(HostGot.TryTake(out Got, Timeout));
-                Client Third = Connect(SecondGot);
-                Assert.True(Third.GSSend(GlobalMethods.ToBytes("again"), false, false));
-                Assert.True(FirstGot.TryTake(out Got, Timeout));
-                Assert.Equal("again", Got);
+
+                //Several messages in one write, the last one split across two writes.
+                using (Socket Player = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    Player.Connect(HostAddress, Port);
+                    byte[] Last = Frame("last", false);
+                    Player.Send(Frame("to players", false).Concat(Frame("to host", true)).Concat(Last.Take(40)).ToArray());
+                    Thread.Sleep(200);
+                    Player.Send(Last.Skip(40).ToArray());
+                    Assert.True(FirstGot.TryTake(out Got, Timeout));
+                    Assert.Equal("to players", Got);
+                    Assert.True(FirstGot.TryTake(out Got, Timeout));
+                    Assert.Equal("last", Got);
+                    Assert.True(HostGot.TryTake(out Got, Timeout));
+                    Assert.Equal("to host", Got);
+                    Assert.Empty(FirstGot);
+                }
             }
             finally
             {

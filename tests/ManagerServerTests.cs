@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -77,11 +78,18 @@ namespace NetworkingLibrary.Tests
                 Connect();
                 Assert.True(MaxReached.WaitOne(Timeout));
 
-                //Once a place is free the server accepts again.
+                //Once a place is free the server accepts again, and a message split across two writes arrives whole.
                 Assert.True(Player.Disconnect());
                 Expect(ManagerServerMessageType.Other);
-                Assert.Empty(GetServers(Connect()));
-                Expect(ManagerServerMessageType.GetServers);
+                using (Socket TheSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    TheSocket.Connect(HostAddress, Port);
+                    byte[] Request = GlobalMethods.FormMessage(GlobalMethods.ToBytes(new ManagerServerMessageObject(null, ManagerServerMessageType.GetServers, false)));
+                    TheSocket.Send(Request.Take(40).ToArray());
+                    Thread.Sleep(200);
+                    TheSocket.Send(Request.Skip(40).ToArray());
+                    Expect(ManagerServerMessageType.GetServers);
+                }
             }
             finally
             {

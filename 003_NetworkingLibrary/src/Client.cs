@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 
@@ -25,6 +26,8 @@ namespace NetworkingLibrary
         }
         bool Terminating = false;
         Socket TheSocket = null;
+        //Bytes of a game message that has not fully arrived yet.
+        Byte[] Pending;
         ClientModes TheClientMode;
         #region " Callbacks "
         //////
@@ -86,6 +89,7 @@ namespace NetworkingLibrary
             try
             {
                 Terminating = false;
+                Pending = new Byte[0];
                 TheSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 TheSocket.Connect(TheAddress, Port);
                 if (OnConnectionAccepted != null)
@@ -215,14 +219,12 @@ namespace NetworkingLibrary
                     int BytesRead = TheSocket.EndReceive(Result);
                     if (BytesRead > 0)
                     {
-                        byte[] Buffer = new byte[BufferSize];
-                        TheSocket.BeginReceive(Buffer, 0, Buffer.Length, SocketFlags.None, ReceiveCallback, Buffer);
                         try
                         {
                             switch (TheClientMode)
                             {
                                 case ClientModes.GameClient:
-                                    List<Byte[]> MessageList = GlobalMethods.GetAllMessages((byte[])Result.AsyncState);
+                                    List<Byte[]> MessageList = GlobalMethods.GetAllMessages(Pending.Concat(((byte[])Result.AsyncState).Take(BytesRead)).ToArray(), out Pending);
                                     for (int h = 0; h < MessageList.Count; h++)
                                     {
                                         GameServerMessageObject TheMessage = (GameServerMessageObject)GlobalMethods.FromBytes(MessageList[h]);
@@ -241,6 +243,9 @@ namespace NetworkingLibrary
                         {
                             OnErrorMessage(new ErrorMessageEventArgs(e.Message));
                         }
+                        //Receive the next bytes only now, so that they are handled after these.
+                        byte[] Buffer = new byte[BufferSize];
+                        TheSocket.BeginReceive(Buffer, 0, Buffer.Length, SocketFlags.None, ReceiveCallback, Buffer);
                     }
                     else
                     {

@@ -126,15 +126,19 @@ namespace NetworkingLibrary
         }
         //Static method to get all messages stored in the byte array.
         //If the message is only 1, then the list will only contain one.
-        internal static List<Byte[]> GetAllMessages(Byte[] OrigBytes)
+        //Rest gets the bytes of a message that has not fully arrived yet.
+        internal static List<Byte[]> GetAllMessages(Byte[] OrigBytes, out Byte[] Rest)
         {
             List<Byte[]> Output = new List<Byte[]>();
+            Rest = OrigBytes;
             List<Byte[]> NewBytes = RetrieveMessage(OrigBytes);
             if (NewBytes.Count >= 2)
             {
+                Output.Add(NewBytes[0]);
                 while (NewBytes.Count >= 2)
                 {
                     //Get the next item after remivong the first.
+                    Rest = NewBytes[1];
                     NewBytes = RetrieveMessage(NewBytes[1]);
                     if (NewBytes.Count > 0)
                     {
@@ -148,6 +152,10 @@ namespace NetworkingLibrary
                 {
                     Output.Add(NewBytes[0]);
                 }
+            }
+            if (NewBytes.Count > 0)
+            {
+                Rest = new Byte[0];
             }
             return Output;
         }
@@ -175,7 +183,7 @@ namespace NetworkingLibrary
                     Byte[] OBytes = new Byte[NewBytes.Length - (Length + LengthBytesLength)];
                     if (OBytes.Length > 0)
                     {
-                        NewBytes.CopyTo(OBytes, Length + LengthBytesLength);
+                        Array.Copy(NewBytes, Length + LengthBytesLength, OBytes, 0, OBytes.Length);
                         Result.Add(OBytes);
                     }
                 }
@@ -184,8 +192,8 @@ namespace NetworkingLibrary
                 }
                 return Result;
             }
+            //Fewer bytes than the length header: the message has not fully arrived.
             catch { }
-            Result.Add(NewBytes);
             return Result;
         }
         

@@ -236,7 +236,7 @@ namespace NetworkingLibrary
         {
             try
             {
-                List<Byte[]> MessageList = GlobalMethods.GetAllMessages(e.TheBytes);
+                List<Byte[]> MessageList = GlobalMethods.GetAllMessages(e.TheClient.Pending.Concat(e.TheBytes).ToArray(), out e.TheClient.Pending);
                 for (int h = 0; h < MessageList.Count; h++)
                 {
                     GameServerMessageObject TheMessage = (GameServerMessageObject)GlobalMethods.FromBytes(MessageList[h]);
@@ -251,7 +251,7 @@ namespace NetworkingLibrary
                                 //Make sure the message does not get sent back to the client.
                                 if (!TheMessage.ServerOnly)
                                 {
-                                    Send(e.TheBytes, e.TheClient.ID);
+                                    Send(GlobalMethods.FormMessage(MessageList[h]), e.TheClient.ID);
                                 }
                                 //The message should only be visible to the server. Call back to the local server.
                                 OnMessageReceived(new GameServerMessageReceivedEventArgs(TheMessage.TheBytes, e.TheClient));
@@ -261,7 +261,7 @@ namespace NetworkingLibrary
                                 //If the intended destination is other Networking clients and
                                 //message hiding is enabled, send it back out to all the clients,
                                 //excluding the original client.
-                                Send(e.TheBytes, e.TheClient.ID);
+                                Send(GlobalMethods.FormMessage(MessageList[h]), e.TheClient.ID);
                             }
                         }
                         else
@@ -411,6 +411,8 @@ namespace NetworkingLibrary
         }
         public Guid ID;
         internal bool Terminating = false;
+        //Bytes of a message that has not fully arrived yet.
+        internal byte[] Pending = new byte[0];
         AsyncCallback ReceiveCallback;
 
         #region " Callbacks "
@@ -450,6 +452,15 @@ namespace NetworkingLibrary
             try
             {
                 int BytesRead = TheSocket.EndReceive(Result);
+                if (BytesRead > 0)
+                {
+                    OnMessageReceived(new GameServerMessageReceivedEventArgs(((byte[])Result.AsyncState).Take(BytesRead).ToArray(),this));
+                }
+                else
+                {
+                    Stop();
+                }
+                //Receive the next bytes only now, so that they are handled after these.
                 if (!Terminating)
                 {
                     if (TheSocket.Connected)
@@ -461,14 +472,6 @@ namespace NetworkingLibrary
                     {
                         Stop();
                     }
-                }
-                if (BytesRead > 0)
-                {
-                    OnMessageReceived(new GameServerMessageReceivedEventArgs((byte[])Result.AsyncState,this));
-                }
-                else
-                {
-                    Stop();
                 }
             }
             catch { }

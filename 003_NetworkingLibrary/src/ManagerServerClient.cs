@@ -56,6 +56,10 @@ namespace NetworkingLibrary
         /// Flagging System To See If Connection Has Been Terminated
         /// </summary>
         internal bool Terminating;
+        /// <summary>
+        /// Bytes of a message that has not fully arrived yet
+        /// </summary>
+        private byte[] Pending = new byte[0];
 
         /// <summary>
         /// Private Constructor
@@ -104,6 +108,21 @@ namespace NetworkingLibrary
             {
                 int iByteCount = TheSocket.EndReceive(Result);
 
+                if (iByteCount > 0)
+                {
+                    List<byte[]> allMessages = GlobalMethods.GetAllMessages(Pending.Concat(((byte[])Result.AsyncState).Take(iByteCount)).ToArray(), out Pending);
+
+                    for (int whichMessage = 0; whichMessage < allMessages.Count; whichMessage++)
+                    {
+                        OnMessageReceived(new ManagerServerMessageReceivedEventArgs((ManagerServerMessageObject)GlobalMethods.FromBytes(allMessages[whichMessage]), this));
+                    }
+                }
+                else
+                {
+                    Stop();
+                }
+
+                //Receive the next bytes only now, so that they are handled after these.
                 if (!Terminating)
                 {
                     if (TheSocket.Connected)
@@ -122,20 +141,6 @@ namespace NetworkingLibrary
                     {
                         Stop();
                     }
-                }
-
-                if (iByteCount > 0)
-                {
-                    List<byte[]> allMessages = GlobalMethods.GetAllMessages((byte[])Result.AsyncState);
-
-                    for (int whichMessage = 0; whichMessage < allMessages.Count; whichMessage++)
-                    {
-                        OnMessageReceived(new ManagerServerMessageReceivedEventArgs((ManagerServerMessageObject)GlobalMethods.FromBytes(allMessages[whichMessage]), this));
-                    }
-                }
-                else
-                {
-                    Stop();
                 }
             }
             catch
