@@ -70,6 +70,7 @@ namespace NetworkingLibrary.Tests
                 Assert.True(HostGot.TryTake(out Got, Timeout));
 
                 //Several messages in one write, the last one split across two writes.
+                ClientLeft.Reset();
                 using (Socket Player = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
                 {
                     Player.Connect(HostAddress, Port);
@@ -84,7 +85,17 @@ namespace NetworkingLibrary.Tests
                     Assert.True(HostGot.TryTake(out Got, Timeout));
                     Assert.Equal("to host", Got);
                     Assert.Empty(FirstGot);
+
+                    //A reset connection frees its place.
+                    Player.LingerState = new LingerOption(true, 0);
                 }
+                Assert.True(ClientLeft.WaitOne(Timeout));
+                Assert.Single(TheGS.AllClients);
+
+                //A stopped server starts again.
+                Assert.True(TheGS.Stop());
+                Assert.True(TheGS.Start(Port, 2));
+                Connect(FirstGot);
             }
             finally
             {

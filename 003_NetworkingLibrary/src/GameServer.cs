@@ -127,6 +127,7 @@ namespace NetworkingLibrary
                 Terminating = true;
                 TheListener.Stop();
                 TheListener = null;
+                Initialised = false;
                 int errs = 0;
                 GameServerClient[] TheClients = Clients.Values.ToArray();
                 for (int i = 0; i < TheClients.Length; i++)
@@ -474,7 +475,14 @@ namespace NetworkingLibrary
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                //The connection failed, for example it was reset.
+                if (!Terminating)
+                {
+                    Stop();
+                }
+            }
         }
 
         public bool Send(byte[] TheBuffer)
