@@ -43,6 +43,7 @@ namespace NetworkingLibrary
                     if (value > -1)
                     {
                         maxConnections = value;
+                        lock (Clients)
                         while (Clients.Count > maxConnections)
                         {
                             Guid key = Clients.Last().Key;
@@ -129,7 +130,8 @@ namespace NetworkingLibrary
                 TheListener = null;
                 Initialised = false;
                 int errs = 0;
-                GameServerClient[] TheClients = Clients.Values.ToArray();
+                GameServerClient[] TheClients;
+                lock (Clients) TheClients = Clients.Values.ToArray();
                 for (int i = 0; i < TheClients.Length; i++)
                 {
                     GameServerClient TheClient = TheClients[i];
@@ -173,13 +175,13 @@ namespace NetworkingLibrary
                                         GameServerClient TheClient = new GameServerClient(ASocket,((IPEndPoint)ASocket.RemoteEndPoint).Address,Guid.NewGuid());
                                         TheClient.OnMessageReceived += new MessageReceivedDelegate(TheClient_OnMessageReceived);
                                         TheClient.OnDisconnected += new GameServerClient.DisconnectedDelegate(TheClient_OnDisconnected);
-                                        Clients.Add(TheClient.ID, TheClient);
+                                        lock (Clients) Clients.Add(TheClient.ID, TheClient);
                                         if (!TheClient.Start())
                                         {
                                             ASocket.Close();
                                             try
                                             {
-                                                Clients.Remove(TheClient.ID);
+                                                lock (Clients) Clients.Remove(TheClient.ID);
                                             }
                                             catch { }
                                         }
@@ -223,7 +225,7 @@ namespace NetworkingLibrary
         {
             try
             {
-                Clients.Remove(e.TheClient.ID);
+                lock (Clients) Clients.Remove(e.TheClient.ID);
                 try
                 {
                     OnClientDisconnect(e);
@@ -288,7 +290,9 @@ namespace NetworkingLibrary
                     {
                         //Assume True for output type.
                         bool b = true;
-                        foreach (GameServerClient TheClient in Clients.Values)
+                        GameServerClient[] TheClients;
+                        lock (Clients) TheClients = Clients.Values.ToArray();
+                        foreach (GameServerClient TheClient in TheClients)
                         {
                             //Send the buffer to the client.
                             bool bb = TheClient.Send(TheBuffer);
@@ -316,7 +320,9 @@ namespace NetworkingLibrary
                     {
                         //Assume True for output type.
                         bool b = true;
-                        foreach (GameServerClient TheClient in Clients.Values)
+                        GameServerClient[] TheClients;
+                        lock (Clients) TheClients = Clients.Values.ToArray();
+                        foreach (GameServerClient TheClient in TheClients)
                         {
                             //If the ID is not the one to exclude.
                             if (TheClient.ID != ExcludeID)

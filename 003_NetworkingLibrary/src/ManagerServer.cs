@@ -44,6 +44,7 @@ namespace NetworkingLibrary
                     {
                         maxConnections = value;
 
+                        lock (Clients)
                         while (Clients.Count > maxConnections)
                         {
                             Guid LastID = Clients.Last().Key;
@@ -246,7 +247,9 @@ namespace NetworkingLibrary
 
                 int StopSuccess = 0;
 
-                foreach (ManagerServerClient asc in Clients.Values.ToList())
+                List<ManagerServerClient> TheClients;
+                lock (Clients) TheClients = Clients.Values.ToList();
+                foreach (ManagerServerClient asc in TheClients)
                 {
                     asc.Terminating = true;
                     if (!asc.Stop())
@@ -295,13 +298,13 @@ namespace NetworkingLibrary
                                             ManagerServerClient TheClient = new ManagerServerClient(TheSocket, ((IPEndPoint)TheSocket.RemoteEndPoint).Address, Guid.NewGuid());
                                             TheClient.OnMessageReceived += new MessageReceivedDelegate(TheClient_OnMessageReceived);
                                             TheClient.OnDisconnected += new ManagerServerClient.DisconnectedDelegate(TheClient_OnDisconnected);
-                                            Clients.Add(TheClient.ID, TheClient);
+                                            lock (Clients) Clients.Add(TheClient.ID, TheClient);
                                             if (!TheClient.Start())
                                             {
                                                 TheSocket.Close();
                                                 try
                                                 {
-                                                    Clients.Remove(TheClient.ID);
+                                                    lock (Clients) Clients.Remove(TheClient.ID);
                                                 }
                                                 catch { }
                                             }
@@ -348,8 +351,8 @@ namespace NetworkingLibrary
         {
             try
             {
-                Clients.Remove(e.TheClient.ID);
-                Servers.Remove(e.TheClient.ID);
+                lock (Clients) Clients.Remove(e.TheClient.ID);
+                lock (Servers) Servers.Remove(e.TheClient.ID);
 
                 try
                 {
@@ -373,6 +376,8 @@ namespace NetworkingLibrary
                 {
                     if (!e.TheMessageObject.CloseConnection)
                     {
+                        //Other clients' threads change the server list too, so the whole chain below holds it.
+                        lock (Servers)
                         //Add another server to the server list
                         if (e.TheMessageObject.TheMessageType == ManagerServerMessageType.AddServer)
                         {
@@ -462,7 +467,9 @@ namespace NetworkingLibrary
                 {
                     bool Result = true;
 
-                    foreach (ManagerServerClient Client in Clients.Values)
+                    List<ManagerServerClient> TheClients;
+                    lock (Clients) TheClients = Clients.Values.ToList();
+                    foreach (ManagerServerClient Client in TheClients)
                     {
                         bool ClientResult = Client.Send(TheBuffer);
                         Result = (!Result ? Result : ClientResult);
@@ -494,7 +501,9 @@ namespace NetworkingLibrary
                 {
                     bool Result = true;
 
-                    foreach (ManagerServerClient Client in Clients.Values)
+                    List<ManagerServerClient> TheClients;
+                    lock (Clients) TheClients = Clients.Values.ToList();
+                    foreach (ManagerServerClient Client in TheClients)
                     {
                         if (Client.ID == ToID)
                         {
@@ -526,7 +535,9 @@ namespace NetworkingLibrary
                 {
                     bool Result = true;
 
-                    foreach (ManagerServerClient Client in Clients.Values)
+                    List<ManagerServerClient> TheClients;
+                    lock (Clients) TheClients = Clients.Values.ToList();
+                    foreach (ManagerServerClient Client in TheClients)
                     {
                         if (Client.ID != ExcludeID)
                         {
