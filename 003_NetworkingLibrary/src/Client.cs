@@ -94,7 +94,8 @@ namespace NetworkingLibrary
                 TheSocket.Connect(TheAddress, Port);
                 if (OnConnectionAccepted != null)
                     OnConnectionAccepted();
-                TheSocket.Blocking = false;
+                //Blocking, so that Send writes the whole message.
+                TheSocket.Blocking = true;
                 TheSocket.NoDelay = true;
                 byte[] Buffer = new byte[BufferSize];
                 TheSocket.BeginReceive(Buffer, 0, Buffer.Length, SocketFlags.None, ReceiveCallback, Buffer);

@@ -164,7 +164,8 @@ namespace NetworkingLibrary
                             {
                                 try
                                 {
-                                    ASocket.Blocking = false;
+                                    //Blocking, so that Send writes the whole message.
+                                    ASocket.Blocking = true;
                                     ASocket.DontFragment = false;
                                     ASocket.LingerState = new LingerOption(true, 5);
                                     ASocket.NoDelay = true;

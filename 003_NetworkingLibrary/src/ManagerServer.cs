@@ -286,7 +286,8 @@ namespace NetworkingLibrary
                                 {
                                     try
                                     {
-                                        TheSocket.Blocking = false;
+                                        //Blocking, so that Send writes the whole message.
+                                        TheSocket.Blocking = true;
                                         TheSocket.DontFragment = false;
                                         TheSocket.LingerState = new LingerOption(true, 5);
                                         TheSocket.NoDelay = true;
