@@ -136,7 +136,7 @@ namespace NetworkCodeDemo.ClientDemo
                            TheGSClient.OnDisconnected += new NetworkingLibrary.Client.DisconnectDelegate(GSClient_OnDisconnected);
                            TheGSClient.OnErrorMessage += new NetworkingLibrary.ErrorMessageDelegate(GSClient_OnErrorMessage);
 
-                           if (TheGSClient.Connect(Port, Dns.GetHostAddresses(Dns.GetHostName()).First()))
+                           if (TheGSClient.Connect(Port, IPAddress.Loopback))
                            {
                               Console.WriteLine("Connected to game server.");
 

@@ -87,7 +87,7 @@ namespace NetworkingLibrary
         {
             try
             {
-                TheListener = new TcpListener(Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(),Port);
+                TheListener = new TcpListener(IPAddress.Any,Port);
                 AcceptSocketCallback = new AsyncCallback(AcceptSocket);
                 return true;
             }
