@@ -50,7 +50,10 @@ namespace NetworkCodeDemo.ClientDemo
 
             if (MSClient.MSSend(null, NetworkingLibrary.ManagerServerMessageType.GetServers, false))
             {
-               AddressesReceivedEvent.WaitOne(1000);
+               if (!AddressesReceivedEvent.WaitOne(1000))
+               {
+                  ServerAddresses = null;
+               }
 
                if (ServerAddresses != null)
                {
