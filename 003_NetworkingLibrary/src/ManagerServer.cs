@@ -299,6 +299,7 @@ namespace NetworkingLibrary
                                             ManagerServerClient TheClient = new ManagerServerClient(TheSocket, ((IPEndPoint)TheSocket.RemoteEndPoint).Address, Guid.NewGuid());
                                             TheClient.OnMessageReceived += new MessageReceivedDelegate(TheClient_OnMessageReceived);
                                             TheClient.OnDisconnected += new ManagerServerClient.DisconnectedDelegate(TheClient_OnDisconnected);
+                                            TheClient.OnError += new ErrorMessageDelegate(Error => OnError(Error));
                                             lock (Clients) Clients.Add(TheClient.ID, TheClient);
                                             if (!TheClient.Start())
                                             {

@@ -33,6 +33,10 @@ namespace NetworkingLibrary
         /// On Client Disconnected Delegate
         /// </summary>
         internal event DisconnectedDelegate OnDisconnected;
+        /// <summary>
+        /// On Error Delegate, for a message that could not be handled
+        /// </summary>
+        internal event ErrorMessageDelegate OnError;
 
         /// <summary>
         /// IP of client connecting socket
@@ -114,7 +118,14 @@ namespace NetworkingLibrary
 
                     for (int whichMessage = 0; whichMessage < allMessages.Count; whichMessage++)
                     {
-                        OnMessageReceived(new ManagerServerMessageReceivedEventArgs((ManagerServerMessageObject)GlobalMethods.FromBytes(allMessages[whichMessage]), this));
+                        try
+                        {
+                            OnMessageReceived(new ManagerServerMessageReceivedEventArgs((ManagerServerMessageObject)GlobalMethods.FromBytes(allMessages[whichMessage]), this));
+                        }
+                        catch (Exception ex)
+                        {
+                            OnError(new ErrorMessageEventArgs(ex.Message));
+                        }
                     }
                 }
                 else
