@@ -279,7 +279,10 @@ namespace NetworkingLibrary
                     }
                 }
             }
-            catch { }
+            catch (Exception x)
+            {
+                OnError(new ErrorMessageEventArgs(x.Message));
+            }
         }
         public bool Send(byte[] TheBuffer)
         {

@@ -453,7 +453,10 @@ namespace NetworkingLibrary
                     OnMessageReceived(e);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                OnError(new ErrorMessageEventArgs(ex.Message));
+            }
         }
 
         /// <summary>
