@@ -434,6 +434,8 @@ namespace NetworkingLibrary
                                 else
                                 {
                                     Servers.Remove(Server.ID);
+                                    //The next server has moved into this place.
+                                    i--;
                                 }
                             }
                             ManagerServerMessageObject MO = new ManagerServerMessageObject(GlobalMethods.ToBytes(IPL), ManagerServerMessageType.ServersResponse, false);
