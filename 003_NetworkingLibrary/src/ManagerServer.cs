@@ -506,7 +506,7 @@ namespace NetworkingLibrary
             {
                 if (Initialised && !Terminating)
                 {
-                    bool Result = true;
+                    bool Result = false;
 
                     List<ManagerServerClient> TheClients;
                     lock (Clients) TheClients = Clients.Values.ToList();
