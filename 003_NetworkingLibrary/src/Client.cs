@@ -88,6 +88,9 @@ namespace NetworkingLibrary
         {
             try
             {
+                //Close the socket of an earlier connection first.
+                if (TheSocket != null)
+                    TheSocket.Close();
                 Terminating = false;
                 Pending = new Byte[0];
                 TheSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -103,6 +106,8 @@ namespace NetworkingLibrary
             }
             catch (Exception e)
             {
+                if (TheSocket != null)
+                    TheSocket.Close();
                 OnErrorMessage(new ErrorMessageEventArgs(e.Message));
             }
             return false;
