@@ -12,10 +12,10 @@ namespace NetworkingLibrary
         {
             set
             {
-                if (value >= Properties.Settings.Default.MaxBufferSize-30)
+                if (value >= Properties.Settings.Default.MaxBufferSize - GlobalMethods.LengthBytesLength)
                 {
 
-                    throw new InvalidCastException("Value must be less than " + (Properties.Settings.Default.MaxBufferSize-30));
+                    throw new InvalidCastException("Value must be less than " + (Properties.Settings.Default.MaxBufferSize - GlobalMethods.LengthBytesLength));
                 }
                 bufferSize = value;
             }

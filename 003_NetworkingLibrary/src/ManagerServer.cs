@@ -85,9 +85,9 @@ namespace NetworkingLibrary
         {
             set
             {
-                if (value >= NetworkingLibrary.Properties.Settings.Default.MaxBufferSize - 30)
+                if (value >= NetworkingLibrary.Properties.Settings.Default.MaxBufferSize - GlobalMethods.LengthBytesLength)
                 {
-                    throw new InvalidCastException("Value must be less than " + (NetworkingLibrary.Properties.Settings.Default.MaxBufferSize - 30).ToString());
+                    throw new InvalidCastException("Value must be less than " + (NetworkingLibrary.Properties.Settings.Default.MaxBufferSize - GlobalMethods.LengthBytesLength).ToString());
                 }
                 else
                 {
