@@ -85,7 +85,7 @@ namespace NetworkCodeDemo.ClientDemo
 
                         Console.WriteLine("");
 
-                        ConsoleKeyInfo THEKey;
+                        ConsoleKeyInfo TheKey;
 
                         do
                         {
@@ -98,9 +98,9 @@ namespace NetworkCodeDemo.ClientDemo
                            Console.WriteLine("Press any key (except escape) to send another test message...");
 
                            TestMessages++;
-                           THEKey = Console.ReadKey(true);
+                           TheKey = Console.ReadKey(true);
                         }
-                        while (THEKey.Key != ConsoleKey.Escape);
+                        while (TheKey.Key != ConsoleKey.Escape);
 
                         Console.WriteLine("Disconnecting game server client...");
 
@@ -147,7 +147,7 @@ namespace NetworkCodeDemo.ClientDemo
 
                               Console.WriteLine("");
 
-                              ConsoleKeyInfo THEKey;
+                              ConsoleKeyInfo TheKey;
 
                               do
                               {
@@ -160,9 +160,9 @@ namespace NetworkCodeDemo.ClientDemo
                                  Console.WriteLine("Press any key (except escape) to send another test message...");
 
                                  TestMessages++;
-                                 THEKey = Console.ReadKey(true);
+                                 TheKey = Console.ReadKey(true);
                               }
-                              while (THEKey.Key != ConsoleKey.Escape);
+                              while (TheKey.Key != ConsoleKey.Escape);
 
                               Console.WriteLine("Disconnecting game server client...");
 

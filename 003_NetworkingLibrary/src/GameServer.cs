@@ -46,12 +46,12 @@ namespace NetworkingLibrary
                         lock (Clients)
                         while (Clients.Count > maxConnections)
                         {
-                            Guid key = Clients.Last().Key;
-                            GameServerClient g = Clients[key];
-                            if (g != null)
+                            Guid LastID = Clients.Last().Key;
+                            GameServerClient TheServerClient = Clients[LastID];
+                            if (TheServerClient != null)
                             {
-                                g.Stop();
-                                Clients.Remove(key);
+                                TheServerClient.Stop();
+                                Clients.Remove(LastID);
                             }
                         }
                     }
@@ -293,18 +293,18 @@ namespace NetworkingLibrary
                     if (!Terminating)
                     {
                         //Assume True for output type.
-                        bool b = true;
+                        bool Result = true;
                         GameServerClient[] TheClients;
                         lock (Clients) TheClients = Clients.Values.ToArray();
                         foreach (GameServerClient TheClient in TheClients)
                         {
                             //Send the buffer to the client.
-                            bool bb = TheClient.Send(TheBuffer);
+                            bool ClientResult = TheClient.Send(TheBuffer);
                             //Set the success flag of the output to false if the bSuccess flag is false.
-                            b = !b ? b : bb;
+                            Result = !Result ? Result : ClientResult;
                         }
                         //Return the output.
-                        return b;
+                        return Result;
                     }
                 }
             }
@@ -323,7 +323,7 @@ namespace NetworkingLibrary
                     if (!Terminating)
                     {
                         //Assume True for output type.
-                        bool b = true;
+                        bool Result = true;
                         GameServerClient[] TheClients;
                         lock (Clients) TheClients = Clients.Values.ToArray();
                         foreach (GameServerClient TheClient in TheClients)
@@ -332,13 +332,13 @@ namespace NetworkingLibrary
                             if (TheClient.ID != ExcludeID)
                             {
                                 //Send the buffer to the client.
-                                bool bb = TheClient.Send(TheBuffer);
+                                bool ClientResult = TheClient.Send(TheBuffer);
                                 //Set the success flag of the output to false if the bSuccess flag is false.
-                                b = !b ? b : bb;
+                                Result = !Result ? Result : ClientResult;
                             }
                         }
                         //Return the output.
-                        return b;
+                        return Result;
                     }
                 }
             }

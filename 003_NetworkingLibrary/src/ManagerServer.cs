@@ -245,18 +245,18 @@ namespace NetworkingLibrary
                 TheListener = null;
                 Initialised = false;
 
-                int StopSuccess = 0;
+                int StopFailures = 0;
 
                 List<ManagerServerClient> TheClients;
                 lock (Clients) TheClients = Clients.Values.ToList();
-                foreach (ManagerServerClient asc in TheClients)
+                foreach (ManagerServerClient TheClient in TheClients)
                 {
-                    asc.Terminating = true;
-                    if (!asc.Stop())
-                        StopSuccess++;
+                    TheClient.Terminating = true;
+                    if (!TheClient.Stop())
+                        StopFailures++;
                 }
 
-                return (StopSuccess == 0 ? true : false);
+                return (StopFailures == 0 ? true : false);
             }
             catch (Exception ex)
             {
