@@ -141,7 +141,7 @@ namespace NetworkingLibrary
                         errs++;
                     }
                 }
-                return errs == 0 ? true : false;
+                return errs == 0;
             }
             catch (Exception e)
             {

@@ -256,7 +256,7 @@ namespace NetworkingLibrary
                         StopFailures++;
                 }
 
-                return (StopFailures == 0 ? true : false);
+                return StopFailures == 0;
             }
             catch (Exception ex)
             {
