@@ -19,8 +19,6 @@ namespace NetworkCodeDemo.MSDemo
 
         private static void Main(string[] args)
         {
-			#region 1. Setup 
-
 			Console.WriteLine("Press the escape key to exit.");
 			Console.WriteLine("");
 			Console.WriteLine("-----------------------------");
@@ -30,10 +28,6 @@ namespace NetworkCodeDemo.MSDemo
 
             TheMS.OnClientDisconnect += TheMS_OnClientDisconnect;
             TheMS.OnError += TheMS_OnError;
-
-            #endregion
-
-			#region 2. Main Logic
 
 			Console.WriteLine("Starting manager server...");
             if (TheMS.Start(Port, MaxConnections))
@@ -82,8 +76,6 @@ namespace NetworkCodeDemo.MSDemo
             // This keeps the window open so the results can be read after a start failure or a
             // stop.
             Console.ReadKey();
-
-			#endregion
         }
 
         /// <summary>
